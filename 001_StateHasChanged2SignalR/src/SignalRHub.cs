@@ -1,9 +1,8 @@
-using StateHasChanged2.Utils.Users;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using StateHasChanged2.Utils.Utils;
+using static StateHasChanged2.Utils.Utils;
 using Microsoft.AspNetCore.SignalR;
 
 
