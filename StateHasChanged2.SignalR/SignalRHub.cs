@@ -35,10 +35,8 @@ namespace StateHasChanged2.SignalR
         {
             foreach (var kv in Connections)
             {
-                var k = kv.Key;
-                var v = kv.Value;
-                if (v?.SessionId == sessionId)
-                    return k;
+                if (kv.Value?.SessionId == sessionId)
+                    return kv.Key;
             }
             return "";
         }
@@ -49,10 +47,8 @@ namespace StateHasChanged2.SignalR
 
             foreach (var kv in Connections)
             {
-                var k = kv.Key;
-                var v = kv.Value;
-                if (v?.UserId == userId)
-                    userConnections.Add(k);
+                if (kv.Value?.UserId == userId)
+                    userConnections.Add(kv.Key);
             }
 
             return userConnections;
@@ -64,8 +60,7 @@ namespace StateHasChanged2.SignalR
 
             foreach (var kv in Connections)
             {
-                var k = kv.Key;
-                userConnections.Add(k);
+                userConnections.Add(kv.Key);
             }
 
             return userConnections;
